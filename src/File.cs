@@ -260,7 +260,7 @@ namespace Dota2Slasher.VPK.DirFile {
         public void Extract(string basepath) {
             int file = 1;
 
-            string root = Path.GetFullPath(basepath + "\\");
+            string root = Path.GetFullPath(basepath + Path.DirectorySeparatorChar);
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) {
                 root += Path.DirectorySeparatorChar;
             }
@@ -276,7 +276,7 @@ namespace Dota2Slasher.VPK.DirFile {
                     }
 
                     foreach (Entity entity in dir.Files.Values) {
-                        string path = basepath + "\\" + dir.path + "\\" + entity.name + "." + type.name;
+                        string path = basepath + Path.DirectorySeparatorChar + dir.path + Path.DirectorySeparatorChar + entity.name + "." + type.name;
 
                         EnsureInside(root, path);
 
