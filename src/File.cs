@@ -28,7 +28,7 @@ namespace Dota2Slasher.VPK.DirFile {
 
             this.filename = filename;
 
-            IO iof = IO.OpenForRead(this.filename);
+            using IO iof = IO.OpenForRead(this.filename);
 
             Header = new Header();
             Header.magic = iof.ReadInt();
@@ -123,6 +123,12 @@ namespace Dota2Slasher.VPK.DirFile {
             } catch (Exception) {
             }
 
+            // Data stored after the tree (archive 0x7FFF) is read before the output, which may be
+            // this same file, is overwritten; entry offsets count from the tree's end, so it is
+            // written back unchanged after the new tree.
+            byte[] tail = System.IO.File.ReadAllBytes(this.filename);
+            tail = tail[(int) (12 + BitConverter.ToUInt32(tail, 8))..];
+
             IO o = IO.OpenForWrite(output);
 
             DynamicContainer buffer = new DynamicContainer();
@@ -169,12 +175,17 @@ namespace Dota2Slasher.VPK.DirFile {
             o
                 .Write((uint) buffer.Lenght())
                 .Write(buffer.AsByteArray())
+                .Write(tail)
                 .Close();
         }
 
         public void AddFile(string filepath, Entity file) {
             string file_name = Path.GetFileNameWithoutExtension(filepath);
             string file_path = Path.GetDirectoryName(filepath).Replace("\\", "/");
+            // The archive's root directory is stored as " ": an empty path would end the list.
+            if (file_path == "") {
+                file_path = " ";
+            }
             // Throws when the path has no extension, since Substring(1) needs at least one
             // character; Remove checks for this instead.
             string file_extension = Path.GetExtension(filepath).Substring(1);
@@ -208,6 +219,8 @@ namespace Dota2Slasher.VPK.DirFile {
             // twice.
             if (Types[file_extension].Dirs[file_path].Files.ContainsKey(file_name)) {
                 Header.indexSize -= Types[file_extension].Dirs[file_path].Files[file_name].Size();
+            } else {
+                this.filesCount++;
             }
 
             Types[file_extension].Dirs[file_path].Files[file_name] = file;
@@ -218,6 +231,10 @@ namespace Dota2Slasher.VPK.DirFile {
         public bool Remove(string filepath) {
             string file_name = Path.GetFileNameWithoutExtension(filepath);
             string file_path = Path.GetDirectoryName(filepath).Replace("\\", "/");
+            // The archive's root directory is stored as " ": an empty path would end the list.
+            if (file_path == "") {
+                file_path = " ";
+            }
             string file_extension = Path.GetExtension(filepath);
 
             // No extension means no type bucket can match, so nothing is removed.
@@ -232,6 +249,7 @@ namespace Dota2Slasher.VPK.DirFile {
                 // tree with its name still counted.
                 Header.indexSize -= Types[file_extension].Dirs[file_path].Files[file_name].Size();
                 Types[file_extension].Dirs[file_path].Files.Remove(file_name);
+                this.filesCount--;
 
                 return true;
             }

@@ -8,7 +8,7 @@ namespace Dota2Slasher {
     /// Little-endian reads and writes over one file; the write calls return the same IO so they
     /// chain.
     /// </summary>
-    class IO {
+    class IO : IDisposable {
         protected BinaryReader reader;
         protected BinaryWriter writer;
 
@@ -68,6 +68,13 @@ namespace Dota2Slasher {
             if (writer != null) {
                 writer.Close();
             }
+        }
+
+        /// <summary>
+        /// Closes the file when a using block is left, also by an exception.
+        /// </summary>
+        public void Dispose() {
+            Close();
         }
     }
 }

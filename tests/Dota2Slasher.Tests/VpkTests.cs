@@ -94,7 +94,7 @@ namespace Dota2Slasher.Tests {
 
         [Fact]
         public void RepackWritesTheSameBytesAndKeepsBak() {
-            string input = Index("pak01_dir.vpk", Two);
+            string input = Index("pak01_dir.vpk", Two, Bytes("tail"));
             string output = Path.Combine(folder, "out.vpk");
             System.IO.File.WriteAllText(output, "old");
 
@@ -135,10 +135,11 @@ namespace Dota2Slasher.Tests {
 
             Assert.Equal(0, Program.Main(new[] { "add", input, "scripts/new.cfg", source, output }));
             Assert.Equal(0, Program.Main(new[] { "add", output, "docs/readme.txt", source, output }));
+            Assert.Equal(0, Program.Main(new[] { "add", output, "top.cfg", source, output }));
 
             VPK.DirFile.File index = new VPK.DirFile.File(output);
-            Assert.Equal(3u, index.filesCount);
-            foreach (Entity entry in new[] { index.Types["cfg"].Dirs["scripts"].Files["new"], index.Types["txt"].Dirs["docs"].Files["readme"] }) {
+            Assert.Equal(4u, index.filesCount);
+            foreach (Entity entry in new[] { index.Types["cfg"].Dirs["scripts"].Files["new"], index.Types["txt"].Dirs["docs"].Files["readme"], index.Types["cfg"].Dirs[" "].Files["top"] }) {
                 Assert.Equal(Bytes("fresh"), entry.inlinedData);
                 Assert.Equal(Crc32.HashToUInt32(Bytes("fresh")), entry.crc32);
             }
