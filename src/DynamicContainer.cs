@@ -41,7 +41,7 @@ namespace Dota2Slasher {
             return this;
         }
 
-        public int Lenght() {
+        public int Length() {
             return (int) data.Length;
         }
 

@@ -173,7 +173,7 @@ namespace Dota2Slasher.VPK.DirFile {
             buffer.Push((byte) 0);
 
             o
-                .Write((uint) buffer.Lenght())
+                .Write((uint) buffer.Length())
                 .Write(buffer.AsByteArray())
                 .Write(tail)
                 .Close();
