@@ -138,10 +138,10 @@ namespace Dota2Slasher.VPK.DirFile {
             o.Write(this.Header.magic);
             o.Write(this.Header.version);
 
-            foreach (Type pack in Types.Values) {
-                buffer.Push(pack.name);
+            foreach (Type type in Types.Values) {
+                buffer.Push(type.name);
 
-                foreach (Dir dir in pack.Dirs.Values) {
+                foreach (Dir dir in type.Dirs.Values) {
                     buffer.Push(dir.path);
 
                     foreach (Entity file in dir.Files.Values) {
