@@ -94,7 +94,7 @@ namespace Dota2Slasher.VPK.DirFile {
                         // Inlined bytes follow the record directly, so they must be consumed
                         // before the next name is read.
                         if (file.inlinedSize > 0) {
-                            file.inlinedData = iof.Read((int) file.inlinedSize);
+                            file.inlinedData = iof.Read(file.inlinedSize);
                         } else { 
                             file.inlinedData = new byte[] { };
                         }
